@@ -1,0 +1,11 @@
+using System;
+using System.Windows.Forms;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using e;
+namespace Animation
+{
+    // ══════════════════════════════ TARJETA ══════════════════════════════
+    sealed record ChoiceOption(string Titulo, string Debajo, Color Color, char Signo,
+                    Action<Graphics, float, float, float> Dibujo);
+}

@@ -1,0 +1,79 @@
+using System;
+using System.Windows.Forms;
+
+namespace Animation;
+
+/// <summary>Encierra un control en un desplazador que llena su lugar y le ajusta el ancho al del
+/// desplazador, dejando sitio para la barra vertical cuando el control es mas alto que el.</summary>
+internal static class LayoutHelper
+{
+    public static global::E.s AttachFill(Control control, Action? acomodar = null, bool suave = true)
+    {
+        // Docking is cleared because Ajustar sets the control's width itself.
+        control.Dock = DockStyle.None;
+        var anverso = new global::E.s(control)
+        {
+            Dock = DockStyle.Fill,
+            Suave = suave
+        };
+
+        // Setting the width below raises SizeChanged, which calls Ajustar again; this flag stops
+        // that re-entry.
+        bool acomodando = false;
+        anverso.Resize += (remitente, evento) => Ajustar();
+        anverso.HandleCreated += (remitente, evento) => Ajustar();
+        control.SizeChanged += (remitente, evento) => Ajustar();
+        return anverso;
+
+        void Ajustar()
+        {
+            // Nothing is sized until the scroller has a width.
+            if (acomodando || anverso.ClientSize.Width <= 0)
+                return;
+            acomodando = true;
+            try
+            {
+                // 14 logical px is kept for the vertical bar only when the control is taller than
+                // the viewport; at 192 DPI that is 28 px.
+                int barra = control.Height > anverso.ClientSize.Height
+                    ? anverso.LogicalToDeviceUnits(14)
+                    : 0;
+                int ancho = Math.Max(0, anverso.ClientSize.Width - barra);
+                if (control.Width != ancho)
+                    control.Width = ancho;
+
+                acomodar?.Invoke();
+
+                // acomodar may change the height, so the need for the bar can flip, and the width
+                // is then recomputed once more.
+                int con = control.Height > anverso.ClientSize.Height
+                    ? anverso.LogicalToDeviceUnits(14)
+                    : 0;
+                if (con != barra)
+                {
+                    control.Width = Math.Max(0, anverso.ClientSize.Width - con);
+                    acomodar?.Invoke();
+                }
+            }
+            finally
+            {
+                acomodando = false;
+            }
+        }
+    }
+
+    /// <param name="alto">Alto minimo del control, en unidades logicas; si el desplazador es mas
+    /// alto, el control toma su alto.</param>
+    public static global::E.s AttachHeight(Control control, int alto)
+    {
+        global::E.s? anverso = null;
+        anverso = AttachFill(control, acomodar: () =>
+        {
+            int menguante = Math.Max(anverso!.ClientSize.Height,
+                anverso.LogicalToDeviceUnits(alto));
+            if (control.Height != menguante)
+                control.Height = menguante;
+        }, suave: false);
+        return anverso;
+    }
+}
