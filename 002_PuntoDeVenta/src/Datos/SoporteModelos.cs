@@ -2,6 +2,9 @@ using System.Text.Json;
 
 namespace PuntoDeVenta.Datos;
 
+/// <summary>Qué se hace con un programa: solo mirarlo, sacarlo del arranque o desinstalarlo.</summary>
+public enum AccionLimpieza { Ver, Normalizar, Desinstalar }
+
 /// <summary>Un programa del inventario: editor + tipo + desinstalador + acción recomendada.</summary>
 public sealed class ProgramaCompu
 {
