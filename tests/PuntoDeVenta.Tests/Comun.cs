@@ -25,5 +25,23 @@ public sealed class Servidor : IDisposable
         return d;
     }
 
+    /// <summary>What the support staff do at the central: pedir, terminar, forzar, sala, llave.</summary>
+    public async Task Staff(string accion, string equipo, string texto = "")
+    {
+        using var http = new HttpClient();
+        (await http.PostAsync($"{Url}/staff/{accion}/{equipo}", new StringContent(texto))).EnsureSuccessStatusCode();
+    }
+
     public void Dispose() => _app.StopAsync().GetAwaiter().GetResult();
+}
+
+/// <summary>Sends what goes to the R2 hosts to the stand-in, path and all.</summary>
+public sealed class HaciaServidor(string url) : DelegatingHandler(new HttpClientHandler())
+{
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage pedido, CancellationToken corte)
+    {
+        if (pedido.RequestUri!.Host.EndsWith(".r2.cloudflarestorage.com"))
+            pedido.RequestUri = new Uri(new Uri(url), pedido.RequestUri.PathAndQuery);
+        return base.SendAsync(pedido, corte);
+    }
 }
