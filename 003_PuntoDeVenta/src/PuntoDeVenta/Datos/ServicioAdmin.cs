@@ -104,7 +104,7 @@ public static class ServicioAdmin
         var r = Pedir(new JsonObject
         {
             ["op"] = "limpiar",
-            ["pedidos"] = JsonSerializer.SerializeToNode(pedidos.Select(p => new { nombre = p.Nombre, id = p.Clave, vista = p.Vista, arranque = p.Arranque, donde = p.Donde, accion = p.Accion.ToString() }).ToList()),
+            ["pedidos"] = JsonSerializer.SerializeToNode(pedidos.Select(p => new { p.Nombre, p.Clave, p.Vista, p.Arranque, p.Donde, Accion = p.Accion.ToString() }).ToList()),
         }, avance, 3000, TimeSpan.FromMinutes(10));
         return r == null ? null : Resultado(r);
     }
