@@ -179,10 +179,10 @@ namespace Animation
                     TextHelper.A(g,new(cx+simbolo * .22f,cy-simbolo/2,lado,lado),color,ficha.Signo);
                 }
                 int zone=(int)(cy+simbolo / 2+10 * escala);
-                TextRenderer.DrawText(g,ficha.Titulo,tituloAjustado,new((int)celda.X,zone,(int)celda.Width,(int)(30 * escala)),Theme.Texto,
+                TextRenderer.DrawText(g,ficha.Titulo,tituloAjustado,new Rectangle((int)celda.X,zone,(int)celda.Width,(int)(30 * escala)),Theme.Texto,
                                       TextFormatFlags.Top | TextFormatFlags.SingleLine | TextFormatFlags.HorizontalCenter
                                     | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
-                TextRenderer.DrawText(g,detalle,detalleAjustado,new((int)(celda.X+6 * escala),zone+(int)(32 * escala),(int)(celda.Width-12 * escala),
+                TextRenderer.DrawText(g,detalle,detalleAjustado,new Rectangle((int)(celda.X+6 * escala),zone+(int)(32 * escala),(int)(celda.Width-12 * escala),
                                                   (int)(24 * escala)),Theme.TextoSuave,
                                       TextFormatFlags.Top | TextFormatFlags.SingleLine | TextFormatFlags.HorizontalCenter
                                     | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);

@@ -32,7 +32,7 @@ namespace Scenes
         /// Neutro returns TextoSuave unchanged. Other kinds go through Theme.A with 0.55 on a dark
         /// theme and 0.6 otherwise.
         /// </summary>
-        private static System.Drawing.Color ColorFor(ChoiceBar.Tipo tipo) { System.Drawing.Color color; switch (tipo) {
+        internal static System.Drawing.Color ColorFor(ChoiceBar.Tipo tipo) { System.Drawing.Color color; switch (tipo) {
                 case ChoiceBar.Tipo.Aceptar: color = global::e.Theme.VerdeBoton; break; case ChoiceBar.Tipo.Elegir:
                     color = System.Drawing.Color.FromArgb(234, 170, 0);
                     break; case ChoiceBar.Tipo.Cancelar: color = global::e.Theme.RojoBoton; break; default: color =
