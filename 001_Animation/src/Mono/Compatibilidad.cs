@@ -1,7 +1,8 @@
 // Mono compatibility: the few members that the files call and Mono 6.8 lacks, for the net48 builds
 // that run under Mono. Mono has no per-monitor DPI, so DeviceDpi is 96 and LogicalToDeviceUnits
 // returns its argument. Math.Clamp and ProcessStartInfo.ArgumentList are missing too: the list
-// writes itself into Arguments, quoted the way the Windows command line reads it.
+// writes itself into Arguments, quoted the way the Windows command line reads it. Under Mono the
+// process is mono itself, so ProcessPath is the program's own .exe.
 global using static Mono.Compatibilidad;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -63,7 +64,7 @@ namespace Mono
 
         extension(Environment)
         {
-            public static string ProcessPath => Process.GetCurrentProcess().MainModule!.FileName;
+            public static string ProcessPath => System.Reflection.Assembly.GetEntryAssembly()!.Location;
             public static int ProcessId => Process.GetCurrentProcess().Id;
         }
 
