@@ -29,7 +29,6 @@ namespace Mono
 
         extension(Control control)
         {
-            public int DeviceDpi => 96;
             public int LogicalToDeviceUnits(int valor) => valor;
         }
 
