@@ -48,7 +48,7 @@ namespace CashRegister
       var ruta = RespaldoCompu.RutaDeLaBase() ?? throw new FileNotFoundException("No encontré la base (config.json)");
       var texto = new FbConnectionStringBuilder
       {
-        ServerType = FbServerType.Embedded, Database = ruta, ClientLibrary = "libfbclient.so.2",
+        ServerType = FbServerType.Embedded, Database = ruta, ClientLibrary = OperatingSystem.IsWindows() ? "fbclient.dll" : "libfbclient.so.2",
         UserID = "SYSDBA", Charset = "UTF8", Pooling = false,
       }.ToString();
       if (!File.Exists(ruta))
