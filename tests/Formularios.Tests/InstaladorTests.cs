@@ -29,7 +29,8 @@ public class InstaladorTests
         });
         hilo.SetApartmentState(ApartmentState.STA);
         hilo.Start();
-        while (ventana is not { IsHandleCreated: true }) Thread.Sleep(50);
+        // Under Mono the handle exists before the window records its thread; until then Invoke runs the read here, while the window is still being built.
+        while (ventana is not { InvokeRequired: true }) Thread.Sleep(50);
         string Texto() => (string)ventana.Invoke(new Func<string>(() => ventana.Controls.OfType<TextBox>().Single().Text));
         for (var i = 0; i < 300 && !Texto().Contains("Listo") && !Texto().Contains("Salió Mal"); i++) Thread.Sleep(100);
         var texto = Texto();
