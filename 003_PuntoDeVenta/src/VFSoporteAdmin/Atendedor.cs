@@ -13,8 +13,8 @@ namespace VFSoporteAdmin;
 static class Atendedor
 {
     // El pipe lo atiende el servicio en la misma máquina. Los pedidos se atienden solo con el permiso del
-    // soporte (soporte-aceptado.txt); para «sistema» vale también una sesión de soporte aceptada
-    // (soporte-sesion.txt). Sin ninguno de los dos, se rechaza.
+    // soporte (soporte-aceptado.txt), también «sistema»: la sesión de la carpeta del usuario (soporte-sesion.txt)
+    // la puede escribir cualquiera, así que no da permiso. Sin él, se rechaza.
 
     const int LargoMaximo = 1 << 18; // un pedido de algunas líneas apenas; un largo desproporcionado es un error o un bicho
 
@@ -113,7 +113,7 @@ static class Atendedor
             { if (primero) Anotar($"No se pudo abrir el pipe: {ex.Message}"); if (parar.WaitHandle.WaitOne(primero ? 10_000 : 1_000)) break; continue; }
 
             try { pipe.WaitForConnectionAsync(parar).GetAwaiter().GetResult(); }
-            catch { pipe.Dispose(); break; }
+            catch { pipe.Dispose(); continue; } // cortado (el while termina) o un cliente que se fue enseguida: se sigue atendiendo
 
             _ = Task.Run(() => Conversar(pipe, parar));
         }
@@ -170,13 +170,12 @@ static class Atendedor
             {
                 // Abrir VF Soporte como Sistema, para el control con privilegios.
                 var sesion = (pedido["sesion"]?.ToString() ?? "").Trim();
-                // La sesión va dentro del pedido y se acepta solo si es el archivo de una carpeta
-                // "C:\Users\<alguien>\AppData\Local\Venta Facil\". Si no vino, vale el permiso de arriba.
+                // La sesión va dentro del pedido y se le pasa a VF Soporte solo si es el archivo de una carpeta
+                // "C:\Users\<alguien>\AppData\Local\Venta Facil\". Permiso da solo el de arriba: ese archivo lo
+                // escribe el usuario, y con él cualquiera abriría VF Soporte como Sistema.
                 var sesionTraida = sesion.StartsWith(@"C:\Users\", StringComparison.OrdinalIgnoreCase)
                                    && sesion.EndsWith(@"\AppData\Local\Venta Facil\soporte-sesion.txt", StringComparison.OrdinalIgnoreCase) && !sesion.Contains("..")
                                    && !sesion.Contains('"');
-                permitido = permitido || (sesionTraida && PermisoEn(sesion, soloSesion: true));
-                respuesta["permiso"] = permitido;
                 var soporte = Path.Combine(Programa, "VF Soporte.exe");
                 if (!permitido)
                 {
