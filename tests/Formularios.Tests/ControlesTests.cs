@@ -75,6 +75,8 @@ public class ControlesTests
         Assert.NotEqual(encima, conDetalle);
         centrada.Bloqueadas.Add(2);
         Assert.NotEqual(conDetalle, Pintar(centrada));
+        Llamar(centrada, "OnMouseClick", Raton(520, 20));
+        Assert.Equal([1, 5, 4], elegidas);
     }
 
     [Fact]

@@ -86,7 +86,7 @@ namespace Animation
         {
             base.OnMouseClick(args);
             for(int i=0;i < tarjetas.Length;i++)
-                if(CellBounds(i).Contains(args.Location))
+                if(CellBounds(i).Contains(args.Location) && !Bloqueadas.Contains(i))
                     Elegido?.Invoke(i+1);
         }
         protected override void OnPaint(PaintEventArgs args)

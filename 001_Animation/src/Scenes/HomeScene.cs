@@ -39,7 +39,7 @@ namespace Scenes
             System.Drawing.Color brandColor = global::Animation.Brand.C;
             Panels.A(g, x: 0f, y: 0f, w: 720f, h: 684f, r: 10f, relleno: global::e.Theme.Superficie, contorno: default(System.Nullable<System.Drawing.Color>), contornoGrosor: 1.5f);
             // The 5 px brand strip is drawn after the base panel so it stays on top.
-            g.FillRectangle(new System.Drawing.SolidBrush(brandColor), x: 0f, y: 0f, width: 720f, height: 5f);
+            using (System.Drawing.SolidBrush brandBrush = new System.Drawing.SolidBrush(brandColor)) g.FillRectangle(brandBrush, x: 0f, y: 0f, width: 720f, height: 5f);
             Panels.A(g, x: 16f, y: 16f, w: 688f, h: 460f, r: 14f, relleno: Panels.Card, contorno: default(System.Nullable<System.Drawing.Color>), contornoGrosor: 1.5f);
             Panels.A(g, Formatting.Strings.amK(), x: 32f, y: 40f, tam: 19f, color: Panels.Tx, negrita: true, alinea: System.Drawing.StringAlignment.Near);
             Panels.A(g, Formatting.Strings.amk(), x: 32f, y: 66f, tam: 12f, color: Panels.Su, negrita: false, alinea: System.Drawing.StringAlignment.Near);
@@ -53,8 +53,8 @@ namespace Scenes
                 38))) g.FillPie(brush: hairBrush, x: 163f, y: 118f, width: 60f, height: 50f, startAngle: 180f, sweepAngle: 180f);
             using (System.Drawing.Drawing2D.GraphicsPath shoulders = new System.Drawing.Drawing2D.GraphicsPath()) { shoulders.AddBezier(143f, 263f, 143f, 205f, 165f, 186f,
                 193f, 186f); shoulders.AddBezier(193f, 186f, 221f, 186f, 243f, 205f, 243f, 263f);
-            shoulders.CloseFigure(); g.FillPath(brush: new System.Drawing.SolidBrush(color: System.Drawing.Color.FromArgb(55, 138,
-                221)), path: shoulders); }
+            shoulders.CloseFigure(); using (System.Drawing.SolidBrush shoulderBrush = new System.Drawing.SolidBrush(color: System.Drawing.Color.FromArgb(55, 138,
+                221))) g.FillPath(brush: shoulderBrush, path: shoulders); }
             // Three mock rows sit 24 px apart (y 112, 136, 160). The first row is filled again
             // afterwards with a red tint at alpha 120. That fill must come after the loop or the
             // plain fill would cover it.
