@@ -59,6 +59,9 @@ public class SoporteTests : IClassFixture<Servidor>, IDisposable
         Assert.True(SoporteSesion.EsSesion);
         Assert.False(SoporteSesion.Permiso);
         Assert.False(SoporteSesion.MigrarViejo());
+        File.WriteAllText(SoporteSesion.ArchivoUsuario, "ACEPTADO (a pedido) HASTA " + DateTime.UtcNow.AddHours(1).ToString("O"));
+        Assert.True(SoporteSesion.Permiso);
+        File.Delete(SoporteSesion.ArchivoUsuario);
 
         File.WriteAllText(SoporteSesion.Archivo, "ACEPTADO 2024-03-01 10:00");
         Assert.True(SoporteSesion.Permiso);

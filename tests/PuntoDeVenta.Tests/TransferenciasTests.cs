@@ -37,6 +37,14 @@ public class TransferenciasTests : IClassFixture<Servidor>, IDisposable
     }
 
     [Fact]
+    public async Task R2ArchivoSinPartesDejaLoSubido()
+    {
+        var urls = Direcciones();
+        await R2Archivo.Subir(_http, _origen, _tamano, urls, false, null, _ => { }, (n, ct) => Task.CompletedTask, default);
+        Assert.Equal(File.ReadAllBytes(_origen), (await _http.GetByteArrayAsync(urls[0])).Concat(await _http.GetByteArrayAsync(urls[1])));
+    }
+
+    [Fact]
     public async Task FileDownloaderEnviaYChunkCollectorLoArma()
     {
         var urls = Direcciones();

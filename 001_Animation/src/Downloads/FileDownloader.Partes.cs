@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using PuntoDeVenta.Datos;
 
 namespace Downloads
 {
@@ -12,8 +11,7 @@ namespace Downloads
     private sealed partial class PartDownloadContext
     {
       /// <summary>
-      /// Sends part n to its address; with resume the caller is told each finished part,
-      /// otherwise the address is emptied afterwards.
+      /// Sends part n to its address; with resume the caller is told each finished part.
       /// </summary>
       internal async ValueTask DownloadPartAsync(int n, CancellationToken ct)
       {
@@ -27,11 +25,10 @@ namespace Downloads
           {
             Content = new FileRangeContent(path, desde, Math.Min(PartSize, length - desde), b => tracker.Report(n, b), mide.Token)
           };
-          using var resp = await client.SendAsync(req, ct);
+          using var resp = await client.SendAsync(req, mide.Token);
           if (!resp.IsSuccessStatusCode)
             throw new HttpRequestException($"No se pudo enviar la parte ({(int)resp.StatusCode}).", null, resp.StatusCode);
           if (resume) await partWorker(n, mide.Token);
-          else await R2Archivo.Vaciar(client, parts[n]);
         }
         finally { gate?.Release(); }
       }

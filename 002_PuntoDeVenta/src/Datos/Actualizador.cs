@@ -124,6 +124,7 @@ public static class Actualizador
         CancellationToken cancelar, bool forzar = false)
     {
         UltimaBajadaPorPartes = false;
+        UltimoFalloPorPartes = "";
         var (url, huella) = SepararUrl(aviso.Url);
         // Setting VF_ACTUALIZACION_COMPLETA to exactly "1" skips the partial attempt. With no
         // manifest hash in the URL, the partial path is not possible at all.
@@ -391,11 +392,11 @@ public static class Actualizador
     /// The script waits up to 180 s for this process to exit, then kills it, so files held open by
     /// the program are released first. Every running process whose path is under the program folder
     /// is also stopped. It backs up the whole folder with robocopy, and if robocopy returns 8 or
-    /// more it reopens the old program and exits without changing anything. Files that differ and
-    /// are still locked get renamed to *.viejo-HHmmss, and those names are deleted at the start of
-    /// the next run. config.json and the firebird folder are never copied over. After the new
-    /// program starts, the script waits 15 s, and if the program has already exited it restores the
-    /// backup.
+    /// more it starts the stopped service again, reopens the old program and exits without changing
+    /// anything. Files that differ and are still locked get renamed to *.viejo-HHmmss, and those
+    /// names are deleted at the start of the next run. config.json and the firebird folder are never
+    /// copied over. After the new program starts, the script waits 15 s, and if the program has
+    /// already exited it restores the backup.
     /// </summary>
     private const string Guion = """
         param([int]$ProcId, [string]$Nuevo, [string]$Destino, [string]$Anterior, [string]$Log, [switch]$Forzar)
@@ -439,6 +440,7 @@ public static class Actualizador
         robocopy $Destino $Anterior /E /R:2 /W:1 /NFL /NDL /NJH /NJS /NP | Out-Null
         if ($LASTEXITCODE -ge 8) {
           Anotar ('No se pudo guardar la copia de lo que habia (robocopy ' + $LASTEXITCODE + '). No se cambia nada.')
+          if ($servicioAndaba) { Start-Service -Name 'VFSoporteAdmin' -ErrorAction SilentlyContinue }
           [void](Abrir $exe $Destino)
           exit 1
         }

@@ -72,7 +72,7 @@ internal static class R2Archivo
                 mide.CancelAfter(TimeSpan.FromMinutes(30));
                 using HttpRequestMessage req = new(HttpMethod.Put, urls[n]);
                 req.Content = new Cuerpo(ruta, desde, tanto, b => progreso.Anotar(n, b), mide.Token);
-                using HttpResponseMessage resp = await http.SendAsync(req, ct);
+                using HttpResponseMessage resp = await http.SendAsync(req, mide.Token);
                 if (!resp.IsSuccessStatusCode)
                 {
                     throw new HttpRequestException($"No se pudo subir el respaldo (R2 {(int)resp.StatusCode})", null, resp.StatusCode);
@@ -80,13 +80,9 @@ internal static class R2Archivo
 
                 if (partes)
                 {
-                    // With pieces, the caller is told each finished piece number; otherwise Vaciar
-                    // sends a "{}" body to the same address after the upload.
+                    // With pieces, the caller is told each finished piece number; otherwise what
+                    // was sent stays at its address as it is.
                     await lista(n, mide.Token);
-                }
-                else
-                {
-                    await Vaciar(http, urls[n]);
                 }
             }
             finally

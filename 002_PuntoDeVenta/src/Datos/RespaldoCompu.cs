@@ -177,13 +177,16 @@ public static class RespaldoCompu
 
             var (ruta, nombreBase) = ArmarBase();
             var zipBase = Path.Combine(temporal, "base.zip");
-            using (var z = ZipFile.Open(zipBase, ZipArchiveMode.Create))
-                using (var origen = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    using (var dentro = z.CreateEntry(nombreBase, CompressionLevel.Optimal).Open())
-                        await origen.CopyToAsync(dentro);
-            // Only temporary copies made by ArmarBase are deleted. A path to the live base or to
-            // an automatic copy never sits under the temp folder, so those stay.
-            if (ruta.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase)) { try { File.Delete(ruta); } catch { } }
+            try
+            {
+                using (var z = ZipFile.Open(zipBase, ZipArchiveMode.Create))
+                    using (var origen = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        using (var dentro = z.CreateEntry(nombreBase, CompressionLevel.Optimal).Open())
+                            await origen.CopyToAsync(dentro);
+            }
+            // Only temporary copies made by ArmarBase are deleted, also when zipping fails. A path to
+            // the live base or to an automatic copy never sits under the temp folder, so those stay.
+            finally { if (ruta.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase)) { try { File.Delete(ruta); } catch { } } }
 
             // La configuración local y el permiso del soporte remoto viajan juntos.
             var zipConfig = Path.Combine(temporal, "config.zip");

@@ -44,6 +44,7 @@ public static class SoporteSesion
     /// </summary>
     private static string? LeerPermiso()
     {
+        string? vencido = null;
         foreach (var donde in new[] { Archivo, ArchivoUsuario })
         {
             try
@@ -52,13 +53,18 @@ public static class SoporteSesion
                 var texto = File.ReadAllText(donde);
                 if (!texto.Contains("ACEPTADO")) continue;
                 // A file beside the program counts even without an expiry mark, while one in the
-                // user folder counts only with it. The first readable match wins, so a stale file
-                // beside the program hides a newer session in the user folder.
-                if (donde == Archivo || HastaDe(texto) != null) return texto;
+                // user folder counts only with it. An expired one is returned only when no other
+                // counts, so a stale file beside the program does not hide a newer session in the
+                // user folder.
+                if (donde == Archivo || HastaDe(texto) != null)
+                {
+                    if (!(HastaDe(texto) <= DateTime.UtcNow)) return texto;
+                    vencido ??= texto;
+                }
             }
             catch { }
         }
-        return null;
+        return vencido;
     }
 
     /// <summary>Guarda el permiso junto al programa y, si no se puede, en la carpeta del usuario.</summary>
