@@ -256,9 +256,11 @@ namespace Instalador
                 File.Move(destino, temp);
                 // Passing a null destination with MOVEFILE_DELAY_UNTIL_REBOOT schedules the
                 // renamed file for deletion at the next restart; a failure here is ignored because
-                // the new file can still be extracted.
+                // the new file can still be extracted. If it can't, the old file goes back to its
+                // name, where the scheduled deletion no longer finds it.
                 try { MoveFileExW(temp, null, MOVEFILE_DELAY_UNTIL_REBOOT); } catch { }   // al reiniciar lo borra
-                entrada.ExtractToFile(destino, overwrite: true);        // y baja el nuevo enseguida
+                try { entrada.ExtractToFile(destino, overwrite: true); }        // y baja el nuevo enseguida
+                catch { File.Delete(destino); File.Move(temp, destino); throw; } // si no baja, el viejo vuelve a su lugar
                 anotar("renombrado el viejo: " + temp);
                 return false;
             }

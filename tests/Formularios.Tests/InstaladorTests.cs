@@ -87,6 +87,25 @@ public class InstaladorTests
     }
 
     [Fact]
+    public void SiElNuevoNoSePuedeBajarElViejoQuedaEnSuLugar()
+    {
+        var carpeta = Carpeta();
+        var destino = Path.Combine(carpeta, "PuntoDeVenta.exe");
+        File.WriteAllText(destino, "la versión anterior");
+        var m = new MemoryStream();
+        using (var z = new ZipArchive(m, ZipArchiveMode.Create, true))
+        using (var w = new StreamWriter(z.CreateEntry("PuntoDeVenta.exe").Open())) w.Write(new string('n', 5000));
+        var dañado = m.ToArray();
+        dañado[30 + BitConverter.ToUInt16(dañado, 26) + BitConverter.ToUInt16(dañado, 28)] = 7; // a deflate block type that doesn't exist
+        using var zip = new ZipArchive(new MemoryStream(dañado));
+        // The program is open. (Mono empties the file on each refused open, so its name is what shows where the old one is.)
+        using (new FileStream(destino, FileMode.Open, FileAccess.Read, FileShare.Read))
+            Assert.ThrowsAny<Exception>(() => Liberar.Extraer(zip.Entries[0], destino, carpeta, _ => { }, porNombre: true));
+        Assert.True(File.Exists(destino));
+        Assert.Empty(Directory.GetFiles(carpeta, "*.viejo-*"));
+    }
+
+    [Fact]
     public void TraducirCadaCaso()
     {
         const string c = "C:\\PuntoDeVenta";
