@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using e;
+using Tema;
 namespace Animation
 {
     // ══════════════════════════════ TARJETA ══════════════════════════════

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using e;
+using Tema;
 namespace Animation
 {
     // ══════════════════════════════ BOTÓN DE DECISIÓN ══════════════════════════════
@@ -19,7 +19,7 @@ namespace Animation
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.OptimizedDoubleBuffer
                    | ControlStyles.AllPaintingInWmPaint | ControlStyles.SupportsTransparentBackColor, true);
             BackColor = Color.Transparent; FlatStyle = FlatStyle.Flat; FlatAppearance.BorderSize = 0;
-            Cursor = Cursors.Hand; Font = Theme.A(12.5f);
+            Cursor = Cursors.Hand; Font = Theme.Font(12.5f);
             // Se quita el prefijo heredado del texto, sin distinguir mayúsculas.
             foreach (string viejo in new[] { Formatting.Strings.Bgk(), Formatting.Strings.BgL() })
                 if (texto.TrimStart().StartsWith(viejo, StringComparison.OrdinalIgnoreCase))
@@ -48,27 +48,27 @@ namespace Animation
             // path, and the extra pixel keeps the right and bottom edges visible. At 144 DPI the
             // pen is 3.75 px wide and the inset is 1.875 px.
             RectangleF borde=new(grosor/2,grosor/2,Width - grosor - 1,Height - grosor - 1);
-            using(GraphicsPath contorno=GraphicsPaths.A(borde,20 * escala))
+            using(GraphicsPath contorno=GraphicsPaths.RoundedRect(borde,20 * escala))
             { 
-                using(var relleno=new SolidBrush(Theme.A(Theme.Superficie,colorBase,encima ? .26f: .16f))) 
+                using(var relleno=new SolidBrush(Theme.Mix(Theme.Superficie,colorBase,encima ? .26f: .16f))) 
                     g.FillPath(relleno,contorno);
                 using(Pen trazoBorde=new(colorBase,grosor))
                     g.DrawPath(trazoBorde,contorno); 
             }
             // La tecla, en una píldora propia
-            using(Font fuenteTecla=Theme.A(7.5f))
+            using(Font fuenteTecla=Theme.Font(7.5f))
             {
                 // The text is measured with NoPadding, like the drawing, so the pill is the text
                 // plus 6 logical px on each side and 2 above and below.
                 Size medida=TextRenderer.MeasureText(g,tecla,fuenteTecla,Size.Empty,
                                                  TextFormatFlags.NoPadding);
                 RectangleF pildora = new(borde.X + 12*escala, borde.Y +10 * escala,medida.Width +12 * escala,medida.Height +4 * escala);
-                using(GraphicsPath contornoPildora=GraphicsPaths.A(pildora,6 * escala))
+                using(GraphicsPath contornoPildora=GraphicsPaths.RoundedRect(pildora,6 * escala))
                 {
-                    using(Pen trazoPildora=new(Theme.A(colorBase,Color.White,.75f),1.3f * escala))
+                    using(Pen trazoPildora=new(Theme.Mix(colorBase,Color.White,.75f),1.3f * escala))
                         g.DrawPath(trazoPildora,contornoPildora);
                 }   
-                TextRenderer.DrawText(g,tecla,fuenteTecla,Rectangle.Round(pildora),Theme.A(colorBase,Color.White,.8f),
+                TextRenderer.DrawText(g,tecla,fuenteTecla,Rectangle.Round(pildora),Theme.Mix(colorBase,Color.White,.8f),
                                       TextFormatFlags.HorizontalCenter
                                     | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }

@@ -7,11 +7,11 @@ namespace Animation;
 /// desplazador, dejando sitio para la barra vertical cuando el control es mas alto que el.</summary>
 internal static class LayoutHelper
 {
-    public static global::E.s AttachFill(Control control, Action? acomodar = null, bool suave = true)
+    public static global::Tema.Desplazador AttachFill(Control control, Action? acomodar = null, bool suave = true)
     {
         // Docking is cleared because Ajustar sets the control's width itself.
         control.Dock = DockStyle.None;
-        var anverso = new global::E.s(control)
+        var anverso = new global::Tema.Desplazador(control)
         {
             Dock = DockStyle.Fill,
             Suave = suave
@@ -64,9 +64,9 @@ internal static class LayoutHelper
 
     /// <param name="alto">Alto minimo del control, en unidades logicas; si el desplazador es mas
     /// alto, el control toma su alto.</param>
-    public static global::E.s AttachHeight(Control control, int alto)
+    public static global::Tema.Desplazador AttachHeight(Control control, int alto)
     {
-        global::E.s? anverso = null;
+        global::Tema.Desplazador? anverso = null;
         anverso = AttachFill(control, acomodar: () =>
         {
             int menguante = Math.Max(anverso!.ClientSize.Height,

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using e;
+using Tema;
 namespace Animation
 {
     // ══════════════════════════════ ELECCIÓN DE UN PASO ══════════════════════════════
@@ -107,7 +107,7 @@ namespace Animation
             // left the start size is kept.
             while(tam > minimo)
             {
-                using Font fuente=titulo ? Theme.A(tam) : Theme.A(tam, FontStyle.Regular);
+                using Font fuente=titulo ? Theme.Font(tam) : Theme.Font(tam, FontStyle.Regular);
                 if(list.All(texto=>TextRenderer.MeasureText(g,texto,fuente,Size.Empty,
                                                           TextFormatFlags.NoPadding).Width
                                <= anchoMax))
@@ -126,9 +126,9 @@ namespace Animation
         {
             g.SmoothingMode=SmoothingMode.AntiAlias;
             float escala=DeviceDpi/96f;
-            using Font fuenteTitulo=Theme.A(CellBounds(0).Width < 280*escala ? 14.5f : 17);
-            using Font fuenteDetalle=Theme.A(CellBounds(0).Width < 280*escala ? 10.5f : 11.5f, FontStyle.Regular);
-            using Font fuenteNumero=Theme.A(10);
+            using Font fuenteTitulo=Theme.Font(CellBounds(0).Width < 280*escala ? 14.5f : 17);
+            using Font fuenteDetalle=Theme.Font(CellBounds(0).Width < 280*escala ? 10.5f : 11.5f, FontStyle.Regular);
+            using Font fuenteNumero=Theme.Font(10);
             // All cells share one size, so cell 0 stands for every card when fitting the texts.
             float anchoTitulo=CellBounds(0).Width-20 * escala;
             float anchoDetalle=CellBounds(0).Width-12 * escala;
@@ -136,19 +136,19 @@ namespace Animation
             // match.
             float tamTitulo=FitFontSize(g,tarjetas.Select(ficha=>ficha.Titulo),fuenteTitulo.Size,9,anchoTitulo,true);
             float tamDetalle=FitFontSize(g,Enumerable.Range(0,tarjetas.Length).Select(SubtitleAt),fuenteDetalle.Size,8,anchoDetalle,false);
-            using Font tituloAjustado=Theme.A(tamTitulo);
-            using Font detalleAjustado=Theme.A(tamDetalle, FontStyle.Regular);
+            using Font tituloAjustado=Theme.Font(tamTitulo);
+            using Font detalleAjustado=Theme.Font(tamDetalle, FontStyle.Regular);
             for(int i=0;i < tarjetas.Length;i++)
             {
                 RectangleF celda=CellBounds(i);
                 ChoiceOption ficha=tarjetas[i];
                 Color color=ficha.Color;
                 string detalle=detalles[i] ?? ficha.Debajo;
-                using(GraphicsPath contorno=GraphicsPaths.A(celda,Math.Max(1,Math.Min(28 * escala,Math.Min(celda.Width,celda.Height)/2))))
+                using(GraphicsPath contorno=GraphicsPaths.RoundedRect(celda,Math.Max(1,Math.Min(28 * escala,Math.Min(celda.Width,celda.Height)/2))))
                 {
-                    using(SolidBrush relleno=new(Theme.A(Theme.Superficie,color,i == resaltada ? .3f : .2f)))
+                    using(SolidBrush relleno=new(Theme.Mix(Theme.Superficie,color,i == resaltada ? .3f : .2f)))
                         g.FillPath(relleno,contorno);
-                    using(Pen borde=new(Theme.A(Theme.Superficie,color,.75f),2 * escala))
+                    using(Pen borde=new(Theme.Mix(Theme.Superficie,color,.75f),2 * escala))
                         g.DrawPath(borde,contorno);
                 }
                 RectangleF insignia=new(celda.X+14 * escala,celda.Y+14 * escala,26 * escala,26 * escala);
@@ -166,7 +166,7 @@ namespace Animation
                 simbolo=Math.Max(0,simbolo);
                 float cx=celda.X+celda.Width / 2;
                 float cy=celda.Y+(celda.Height-reservado-simbolo)/2+simbolo / 2;
-                using(SolidBrush fondoSimbolo=new(Theme.A(Theme.Superficie,color,.4f)))
+                using(SolidBrush fondoSimbolo=new(Theme.Mix(Theme.Superficie,color,.4f)))
                     g.FillEllipse(fondoSimbolo,cx-simbolo/2,cy-simbolo/2,simbolo,simbolo);
                 // Below 12 logical px the drawing and the sign are left out, but the circle is
                 // still filled. The drawing receives 66% of the symbol size.
@@ -176,7 +176,7 @@ namespace Animation
                 if(ficha.Signo != ' ' && simbolo >= 12 * escala)
                 {
                     float lado=simbolo * .34f; // 34% del símbolo
-                    TextHelper.A(g,new(cx+simbolo * .22f,cy-simbolo/2,lado,lado),color,ficha.Signo);
+                    TextHelper.DrawSign(g,new(cx+simbolo * .22f,cy-simbolo/2,lado,lado),color,ficha.Signo);
                 }
                 int zone=(int)(cy+simbolo / 2+10 * escala);
                 TextRenderer.DrawText(g,ficha.Titulo,tituloAjustado,new Rectangle((int)celda.X,zone,(int)celda.Width,(int)(30 * escala)),Theme.Texto,
@@ -188,7 +188,7 @@ namespace Animation
                                     | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                 // Tarjeta bloqueada: se cubre con un velo y un candado.
                 if(Bloqueadas.Contains(i))
-                    App.Clients.Ui.H.A(g,celda,Math.Max(1,Math.Min(28 * escala,Math.Min(celda.Width,celda.Height) / 2)),BackColor,escala);
+                    App.Clients.Ui.LockOverlay.Draw(g,celda,Math.Max(1,Math.Min(28 * escala,Math.Min(celda.Width,celda.Height) / 2)),BackColor,escala);
             }
         }
     }

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using e;
+using Tema;
 
 namespace Animation;
 
@@ -111,7 +111,7 @@ internal sealed class ValueSlider : Control
         float fraccion = Fraccion, escala = (float)DeviceDpi / 96f;
         float e = riel.Height / 2;
 
-        using (var pista = GraphicsPaths.A(riel, e))
+        using (var pista = GraphicsPaths.RoundedRect(riel, e))
         using (var fondo = new SolidBrush(Apagado))
             graphics.FillPath(fondo, pista);
 
@@ -124,7 +124,7 @@ internal sealed class ValueSlider : Control
             : RectangleF.FromLTRB(cx, riel.Top, riel.Right, riel.Bottom);
         // Skips a segment too narrow for a rounded path, as when the thumb sits at the sun end.
         if (tramo.Width > 1f)
-            using (var pintura = GraphicsPaths.A(tramo, e))
+            using (var pintura = GraphicsPaths.RoundedRect(tramo, e))
             using (var brocha = new SolidBrush(hongo))
                 graphics.FillPath(brocha, pintura);
 

@@ -21,7 +21,7 @@ namespace Scenes
                 | System.Windows.Forms.ControlStyles.SupportsTransparentBackColor | System.Windows.Forms.ControlStyles.AllPaintingInWmPaint
                 | System.Windows.Forms.ControlStyles.OptimizedDoubleBuffer, true);
             BackColor = System.Drawing.Color.Transparent;
-            Font = global::e.Theme.A(9f, System.Drawing.FontStyle.Regular);
+            Font = global::Tema.Theme.Font(9f, System.Drawing.FontStyle.Regular);
             Height = 24;
         }
         /// <summary>
@@ -29,23 +29,23 @@ namespace Scenes
         /// </summary>
         public void SetParts(params System.ValueTuple<string, ChoiceBar.Tipo>[] partes) { parts = partes; Invalidate(); }
         /// <summary>
-        /// Neutro returns TextoSuave unchanged. Other kinds go through Theme.A with 0.55 on a dark
+        /// Neutro returns TextoSuave unchanged. Other kinds go through Theme.Mix with 0.55 on a dark
         /// theme and 0.6 otherwise.
         /// </summary>
         internal static System.Drawing.Color ColorFor(ChoiceBar.Tipo tipo) { System.Drawing.Color color; switch (tipo) {
-                case ChoiceBar.Tipo.Aceptar: color = global::e.Theme.VerdeBoton; break; case ChoiceBar.Tipo.Elegir:
+                case ChoiceBar.Tipo.Aceptar: color = global::Tema.Theme.VerdeBoton; break; case ChoiceBar.Tipo.Elegir:
                     color = System.Drawing.Color.FromArgb(234, 170, 0);
-                    break; case ChoiceBar.Tipo.Cancelar: color = global::e.Theme.RojoBoton; break; default: color =
-                        global::e.Theme.TextoSuave; break;
-            }; return tipo != ChoiceBar.Tipo.Neutro ? global::e.Theme.A(color1: global::e.Theme.TextoSuave,
-                color2: color, amt: global::e.Theme.EsOscuro ? 0.55f : 0.6f) : color;
+                    break; case ChoiceBar.Tipo.Cancelar: color = global::Tema.Theme.RojoBoton; break; default: color =
+                        global::Tema.Theme.TextoSuave; break;
+            }; return tipo != ChoiceBar.Tipo.Neutro ? global::Tema.Theme.Mix(color1: global::Tema.Theme.TextoSuave,
+                color2: color, amt: global::Tema.Theme.EsOscuro ? 0.55f : 0.6f) : color;
         }
         /// <summary>
         /// The value font is 0.5 pt smaller but never below 7.5: 9 becomes 8.5. Scale is
         /// DeviceDpi/96, so 144 DPI gives 1.5.
         /// </summary>
-        protected override void OnPaint(System.Windows.Forms.PaintEventArgs args) { using (System.Drawing.Font valueFont = global::e.Theme.A(tam: System.Math.Max(val1: 7.5f,
-            val2: Font.SizeInPoints - 0.5f))) {  global::e.TextFitter.A(args.Graphics, escala: DeviceDpi / 96f, r: ClientRectangle, fuenteClave: Font,
+        protected override void OnPaint(System.Windows.Forms.PaintEventArgs args) { using (System.Drawing.Font valueFont = global::Tema.Theme.Font(tam: System.Math.Max(val1: 7.5f,
+            val2: Font.SizeInPoints - 0.5f))) {  global::Tema.TextFitter.DrawParts(args.Graphics, escala: DeviceDpi / 96f, r: ClientRectangle, fuenteClave: Font,
                 fuenteValor: valueFont, items: parts.Select(p => ParsePart(p.Item1, p.Item2)).ToArray(), alinear: false); }; }
         /// <summary>
         /// Fixed prefixes are checked first. Otherwise the first word is a key if it is in keyWords

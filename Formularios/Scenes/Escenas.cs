@@ -15,10 +15,10 @@ namespace Scenes
         public float PausaMs { get; init; }
     }
 
-    internal static class z
+    internal static class Tour
     {
         /// <summary>Arma los pasos de un recorrido.</summary>
-        public static IReadOnlyList<MenuItem> A(string titulo, (string, RectangleF, string, Action<Graphics>)[] pasos, float gapMs)
+        public static IReadOnlyList<MenuItem> Build(string titulo, (string, RectangleF, string, Action<Graphics>)[] pasos, float gapMs)
             => pasos.Select(p => new MenuItem(p.Item1, p.Item2, p.Item3, p.Item4) { Recorrido = titulo, PausaMs = gapMs }).ToList();
     }
 
@@ -32,10 +32,10 @@ namespace Scenes
         public float AnchoTotal => ancho + scrollBarras + 2 * padding;
         public float Separacion => gap;
 
-        public RectangleF A(float x, float y, float w, float h) => new(x + padding, y + padding, w, h);
+        public RectangleF Rect(float x, float y, float w, float h) => new(x + padding, y + padding, w, h);
 
         /// <summary>El pintor, corrido por el margen y recortado al ancho del lienzo.</summary>
-        public Action<Graphics> A(Action<Graphics> pintor) => g =>
+        public Action<Graphics> Painter(Action<Graphics> pintor) => g =>
         {
             GraphicsState estado = g.Save();
             try
@@ -51,23 +51,23 @@ namespace Scenes
     /// <summary>Las piezas con que se dibujan las pantallas de muestra.</summary>
     internal static class Panels
     {
-        public static Color Card => e.Theme.A(e.Theme.Superficie, e.Theme.Fondo, .35f);
-        public static Color Tx => e.Theme.Texto;
-        public static Color Su => e.Theme.TextoSuave;
-        public static Color Fondo => e.Theme.Fondo;
-        public static Color Hondo => e.Theme.A(e.Theme.Fondo, Color.Black, .1f);
+        public static Color Card => Tema.Theme.Mix(Tema.Theme.Superficie, Tema.Theme.Fondo, .35f);
+        public static Color Tx => Tema.Theme.Texto;
+        public static Color Su => Tema.Theme.TextoSuave;
+        public static Color Fondo => Tema.Theme.Fondo;
+        public static Color Hondo => Tema.Theme.Mix(Tema.Theme.Fondo, Color.Black, .1f);
 
         /// <summary>Un panel redondeado, con borde si se da su color.</summary>
-        public static void A(Graphics g, float x, float y, float w, float h, float r, Color relleno, Color? contorno, float contornoGrosor)
+        public static void Box(Graphics g, float x, float y, float w, float h, float r, Color relleno, Color? contorno, float contornoGrosor)
         {
-            using var camino = e.GraphicsPaths.A(new RectangleF(x, y, w, h), r);
+            using var camino = Tema.GraphicsPaths.RoundedRect(new RectangleF(x, y, w, h), r);
             using (var brocha = new SolidBrush(relleno)) g.FillPath(brocha, camino);
             if (contorno is { } borde)
                 using (var lapiz = new Pen(borde, contornoGrosor)) g.DrawPath(lapiz, camino);
         }
 
         /// <summary>Un texto de una línea, centrado en alto sobre y; alinea dice si x es su izquierda, su centro o su derecha.</summary>
-        public static void A(Graphics g, string texto, float x, float y, float tam, Color color, bool negrita, StringAlignment alinea)
+        public static void Label(Graphics g, string texto, float x, float y, float tam, Color color, bool negrita, StringAlignment alinea)
         {
             using var fuente = new Font("Segoe UI", tam, negrita ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
             using var brocha = new SolidBrush(color);
@@ -76,27 +76,27 @@ namespace Scenes
         }
 
         /// <summary>Un botón: el color de fondo y el texto centrado, en blanco o en el color del texto.</summary>
-        public static void A(Graphics g, float x, float y, float w, float h, Color color, string texto, bool blanco, float grosor)
+        public static void Button(Graphics g, float x, float y, float w, float h, Color color, string texto, bool blanco, float grosor)
         {
-            A(g, x, y, w, h, 8, color, null, 0);
-            A(g, texto, x + w / 2, y + h / 2, grosor, blanco ? Color.White : Tx, true, StringAlignment.Center);
+            Box(g, x, y, w, h, 8, color, null, 0);
+            Label(g, texto, x + w / 2, y + h / 2, grosor, blanco ? Color.White : Tx, true, StringAlignment.Center);
         }
     }
 
     internal static class Badges
     {
         /// <summary>Un círculo lleno.</summary>
-        public static void A(Graphics g, float cx, float cy, float r, Color relleno)
+        public static void Dot(Graphics g, float cx, float cy, float r, Color relleno)
         {
             using var brocha = new SolidBrush(relleno);
             g.FillEllipse(brocha, cx - r, cy - r, 2 * r, 2 * r);
         }
     }
 
-    internal static class y
+    internal static class ColorHelper
     {
         /// <summary>El color con otra transparencia.</summary>
-        public static Color A(Color color, int alpha) => Color.FromArgb(alpha, color);
+        public static Color WithAlpha(Color color, int alpha) => Color.FromArgb(alpha, color);
     }
 }
 
@@ -105,7 +105,7 @@ namespace Animation
     internal static class Brand
     {
         /// <summary>El color de la marca.</summary>
-        public static Color C => Color.FromArgb(230, 122, 24);
+        public static Color Color => Color.FromArgb(230, 122, 24);
     }
 }
 
@@ -114,7 +114,7 @@ namespace Dashboard.Widgets
     internal static class ImageDrawer
     {
         /// <summary>Un avatar: un círculo con un degradé inclinado y la inicial del texto.</summary>
-        public static void A(Graphics g, Rectangle rect, float anguloDeg, string texto)
+        public static void DrawAvatar(Graphics g, Rectangle rect, float anguloDeg, string texto)
         {
             if (rect.Width <= 0 || rect.Height <= 0) return;
             g.SmoothingMode = SmoothingMode.AntiAlias;

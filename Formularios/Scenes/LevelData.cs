@@ -7,5 +7,5 @@ namespace Scenes
     /// <summary>
     /// Record equality compares Preguntas by list reference, not by item contents.
     /// </summary>
-    internal sealed record LevelData(string Clave, string Saludo, IReadOnlyList<global::e.Question> Preguntas, bool ConDelantal);
+    internal sealed record LevelData(string Clave, string Saludo, IReadOnlyList<global::Tema.Question> Preguntas, bool ConDelantal);
 }
