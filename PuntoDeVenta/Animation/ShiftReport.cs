@@ -6,9 +6,9 @@ namespace Animation;
 
 /// <summary>La informacion del corte de caja que se imprime al cerrar la caja. Se arma a partir
 /// de la caja con su numero de corte.</summary>
-internal sealed record ShiftReport(int Numero, DateTime Fecha, string Cajero, Downloads.w Resumen,
+internal sealed record ShiftReport(int Numero, DateTime Fecha, string Cajero, Downloads.SessionSummary Resumen,
     decimal Contado, decimal Digital,
-    IReadOnlyList<Downloads.m> MasVendidos)
+    IReadOnlyList<Downloads.TopProduct> MasVendidos)
 {
     /// <summary>Por familia, lo que lleva cada una.</summary>
     public IReadOnlyList<(string Nombre, decimal Monto)> Familias { get; init; }
@@ -16,7 +16,7 @@ internal sealed record ShiftReport(int Numero, DateTime Fecha, string Cajero, Do
 
     /// <summary>Lo que se vendio, producto por producto. Va aparte de los mas vendidos, que son
     /// solo 5.</summary>
-    public IReadOnlyList<CashRegister.j> Productos { get; init; } = Array.Empty<CashRegister.j>();
+    public IReadOnlyList<CashRegister.SoldProduct> Productos { get; init; } = Array.Empty<CashRegister.SoldProduct>();
 
     /// <summary>
     /// FromRecord never sets these two, so they stay false unless the caller sets them with init.
@@ -32,22 +32,22 @@ internal sealed record ShiftReport(int Numero, DateTime Fecha, string Cajero, Do
     {
         // Loaded once and used both for the full product list and for the first five entries, in
         // the order the list comes back.
-        List<CashRegister.j> productos = CashRegister.G.B(caja.Numero);
+        List<CashRegister.SoldProduct> productos = CashRegister.Sales.Products(caja.Numero);
         // A session that has not closed yet takes the current time as its date.
         return new(caja.Numero, caja.Cerro ?? DateTime.Now, caja.Cajero,
-            G.S.zkm != null ? G.S.A(caja) : caja.DeOtraCaja
-                ? new Downloads.w(caja.Abrio, caja.Ventas, caja.VentasEfectivo, caja.Entradas, caja.Salidas,
+            CashRegister.Branch.Codigo != null ? CashRegister.Branch.Summary(caja) : caja.DeOtraCaja
+                ? new Downloads.SessionSummary(caja.Abrio, caja.Ventas, caja.VentasEfectivo, caja.Entradas, caja.Salidas,
                     caja.Inicial, caja.DigitalInicial, caja.Abierto, 0, 0m, 0, caja.Fiado, 0m, 0m)
-                : F.y.A(caja.Numero),
+                : CashRegister.LocalSession.Summary(caja.Numero),
             caja.Contado, caja.DigitalFinal,
             productos.Take(5)
-                .Select(dw => new Downloads.m(dw.Nombre, dw.Cantidad, dw.Importe))
+                .Select(producto => new Downloads.TopProduct(producto.Nombre, producto.Cantidad, producto.Importe))
                 .ToList())
         {
-            // Local is filled under the same condition that picks the summary from G.S.
-            Familias = CashRegister.G.b(caja.Numero),
+            // Local is filled under the same condition that picks the summary from CashRegister.Branch.
+            Familias = CashRegister.Sales.Families(caja.Numero),
             Productos = productos,
-            Local = G.S.zkm != null ? G.S.zkn : null
+            Local = CashRegister.Branch.Codigo != null ? CashRegister.Branch.Nombre : null
         };
     }
 }

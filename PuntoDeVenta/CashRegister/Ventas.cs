@@ -8,26 +8,26 @@ using PuntoDeVenta.Datos;
 namespace CashRegister
 {
   /// <summary>A product sold in a cash session.</summary>
-  public sealed record j(string Nombre, decimal Cantidad, decimal Importe);
+  public sealed record SoldProduct(string Nombre, decimal Cantidad, decimal Importe);
 
   /// <summary>What was sold in a cash session, read from the program's database.</summary>
-  internal static class G
+  internal static class Sales
   {
     /// <summary>The products sold in session numero, most sold first.</summary>
-    internal static List<j> B(int numero)
+    internal static List<SoldProduct> Products(int numero)
     {
-      var lista = new List<j>();
+      var lista = new List<SoldProduct>();
       using var c = Base.Abrir();
       using var cmd = new FbCommand("SELECT p.NOMBRE, SUM(d.CANTIDAD), SUM(d.IMPORTE) FROM VENTA_DETALLE d JOIN VENTAS v ON v.ID = d.VENTA " +
         "JOIN PRODUCTOS p ON p.ID = d.PRODUCTO WHERE v.CAJA = @caja AND v.ANULADA = 0 GROUP BY p.NOMBRE ORDER BY 2 DESC, 3 DESC", c);
       cmd.Parameters.AddWithValue("@caja", numero);
       using var r = cmd.ExecuteReader();
-      while (r.Read()) lista.Add(new j(r.GetString(0), r.GetDecimal(1), r.GetDecimal(2)));
+      while (r.Read()) lista.Add(new SoldProduct(r.GetString(0), r.GetDecimal(1), r.GetDecimal(2)));
       return lista;
     }
 
     /// <summary>The amount sold per product family in session numero, largest first.</summary>
-    internal static List<(string Nombre, decimal Monto)> b(int numero)
+    internal static List<(string Nombre, decimal Monto)> Families(int numero)
     {
       var lista = new List<(string, decimal)>();
       using var c = Base.Abrir();
@@ -66,7 +66,7 @@ namespace CashRegister
     }
 
     /// <summary>The summary of session numero: the session's row when there is one, otherwise the given values, and its sales (of one branch when sucursal is set).</summary>
-    internal static Downloads.w Resumen(int numero, string? sucursal, CashSession? caja)
+    internal static Downloads.SessionSummary Resumen(int numero, string? sucursal, CashSession? caja)
     {
       using var c = Abrir();
       DateTime? abrio = caja?.Abrio;
@@ -93,24 +93,18 @@ namespace CashRegister
       using var v = cmd.ExecuteReader();
       v.Read();
       decimal D(int i) => v.IsDBNull(i) ? 0 : v.GetDecimal(i);
-      return new Downloads.w(abrio, (int)D(0), D(1), entradas, salidas, inicial, digitalInicial, abierto, (int)D(2), D(3), (int)D(4), D(5), D(6), D(7));
+      return new Downloads.SessionSummary(abrio, (int)D(0), D(1), entradas, salidas, inicial, digitalInicial, abierto, (int)D(2), D(3), (int)D(4), D(5), D(6), D(7));
     }
   }
-}
 
-namespace F
-{
   /// <summary>The summary of a cash session of this PC.</summary>
-  internal static class y
+  internal static class LocalSession
   {
-    internal static Downloads.w A(int numero) => CashRegister.Base.Resumen(numero, null, null);
+    internal static Downloads.SessionSummary Summary(int numero) => Base.Resumen(numero, null, null);
   }
-}
 
-namespace G
-{
   /// <summary>The branch, when the shop bills per branch (config.json: Sucursal, SucursalNombre).</summary>
-  internal static class S
+  internal static class Branch
   {
     static string? Leer(string clave)
     {
@@ -126,10 +120,10 @@ namespace G
     }
 
     /// <summary>The branch's code; null when the shop doesn't bill per branch.</summary>
-    internal static string? zkm => Leer("Sucursal");
+    internal static string? Codigo => Leer("Sucursal");
     /// <summary>The branch's name.</summary>
-    internal static string? zkn => Leer("SucursalNombre") ?? zkm;
+    internal static string? Nombre => Leer("SucursalNombre") ?? Codigo;
     /// <summary>The session's summary for the branch: its own values, and the sales of the branch.</summary>
-    internal static Downloads.w A(CashRegister.CashSession caja) => CashRegister.Base.Resumen(caja.Numero, zkm, caja);
+    internal static Downloads.SessionSummary Summary(CashSession caja) => Base.Resumen(caja.Numero, Codigo, caja);
   }
 }

@@ -53,9 +53,9 @@ public class CajaTests : IDisposable
     {
         var r = ShiftReport.FromRecord(new CashSession(5, Abrio, Cerro, "Ana", 3, 490, 999, Contado: 480, DigitalFinal: 30));
         Assert.Equal(Cerro, r.Fecha);
-        Assert.Equal(new Downloads.w(Abrio, 3, 340, 10, 5, 100, 20, false, 1, 999, 1, 30, 0, 120), r.Resumen);
+        Assert.Equal(new Downloads.SessionSummary(Abrio, 3, 340, 10, 5, 100, 20, false, 1, 999, 1, 30, 0, 120), r.Resumen);
         Assert.Equal(["Pan", "Leche", "Yerba", "Queso", "Azúcar"], r.MasVendidos.Select(m => m.Nombre));
-        Assert.Equal(new Downloads.m("Pan", 8, 80), r.MasVendidos[0]);
+        Assert.Equal(new Downloads.TopProduct("Pan", 8, 80), r.MasVendidos[0]);
         Assert.Equal(6, r.Productos.Count);
         Assert.Equal([("Lácteos", 260m), ("Almacén", 150m), ("Panadería", 80m)], r.Familias);
         Assert.Null(r.Local);
@@ -65,7 +65,7 @@ public class CajaTests : IDisposable
     public void CorteDeUnaCajaDeOtroPcSaleDeSuFila()
     {
         var r = ShiftReport.FromRecord(new CashSession(-3, Abrio, Cerro, "Beto", 7, 700, 50, VentasEfectivo: 650, Fiado: 50, Entradas: 1, Salidas: 2) { NumeroOrigen = 3 });
-        Assert.Equal(new Downloads.w(Abrio, 7, 650, 1, 2, 50, 0, false, 0, 0, 0, 50, 0, 0), r.Resumen);
+        Assert.Equal(new Downloads.SessionSummary(Abrio, 7, 650, 1, 2, 50, 0, false, 0, 0, 0, 50, 0, 0), r.Resumen);
         Assert.Empty(r.Productos);
     }
 
@@ -76,7 +76,7 @@ public class CajaTests : IDisposable
         Assert.Equal(DateTime.Today, r.Fecha.Date);
         Assert.True(r.Resumen.Abierto);
         Assert.Equal(1, r.Resumen.Ventas);
-        Assert.Equal([new CashRegister.j("Pan", 1, 10)], r.Productos);
+        Assert.Equal([new CashRegister.SoldProduct("Pan", 1, 10)], r.Productos);
     }
 
     [Fact]
@@ -85,7 +85,7 @@ public class CajaTests : IDisposable
         Config(new JsonObject { ["Sucursal"] = "2", ["SucursalNombre"] = "Centro" });
         var r = ShiftReport.FromRecord(new CashSession(5, Abrio, Cerro, "Ana", 3, 490, 77, Entradas: 3));
         Assert.Equal("Centro", r.Local);
-        Assert.Equal(new Downloads.w(Abrio, 1, 0, 3, 0, 77, 0, false, 0, 0, 0, 0, 0, 120), r.Resumen);
+        Assert.Equal(new Downloads.SessionSummary(Abrio, 1, 0, 3, 0, 77, 0, false, 0, 0, 0, 0, 0, 120), r.Resumen);
     }
 
     [Fact]
