@@ -148,8 +148,8 @@ static class Atendedor
         using var _ = pipe;
         var cliente = ServicioAdmin.RutaDelProceso(pipe.SafePipeHandle.DangerousGetHandle(), false) ?? "?";
         var escritor = new StreamWriter(pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true, NewLine = "\n" };
-        void li(JsonObject o) { try { escritor.WriteLine(o.ToJsonString()); } catch { } }
-        void lj(int i, string paso) => li(new() { ["i"] = i, ["paso"] = paso });
+        void Enviar(JsonObject o) { try { escritor.WriteLine(o.ToJsonString()); } catch { } }
+        void AvisarPaso(int i, string paso) => Enviar(new() { ["i"] = i, ["paso"] = paso });
 
         var respuesta = new JsonObject { ["fin"] = true, ["version"] = 2 };
         try
@@ -202,7 +202,7 @@ static class Atendedor
                 await UnoPorVez.WaitAsync(parar);
                 try
                 {
-                    var res = LimpiezaCompu.HacerPedidosAdmin(pedidos, Datos, lj, Anotar);
+                    var res = LimpiezaCompu.HacerPedidosAdmin(pedidos, Datos, AvisarPaso, Anotar);
                     respuesta["hechos"] = new JsonArray(res.Hechos.Select(h => JsonValue.Create(h)!).ToArray());
                     respuesta["fallas"] = new JsonArray(res.Fallas.Select(f => JsonValue.Create(f)!).ToArray());
                     Anotar($"Terminó «limpiar»: hechos {string.Join(" · ", res.Hechos)} | fallas {string.Join(" · ", res.Fallas)}");
@@ -254,7 +254,7 @@ static class Atendedor
             respuesta["fallas"] = new JsonArray($"Error en el servicio: {ex.Message}");
             Anotar($"ERROR atendiendo a {cliente}: {ex.GetType().Name}: {ex.Message}");
         }
-        li(respuesta);
+        Enviar(respuesta);
     }
 
     // La sesión de soporte terminó: se cierran las copias de VF Soporte que corren desde la carpeta del
@@ -290,9 +290,9 @@ static class Atendedor
             if (m is not JsonObject o) continue;
             pedidos.Add(new PedidoAdmin
             {
-                Nombre = df(o["Nombre"], 200), Clave = df(o["Clave"], 300),
-                Vista = df(o["Vista"], 4), Arranque = df(o["Arranque"], 300), Donde = df(o["Donde"], 20),
-                Accion = Enum.TryParse<AccionLimpieza>(df(o["Accion"], 30), out var a) && a != AccionLimpieza.Ver ? a : AccionLimpieza.Normalizar,
+                Nombre = Acotar(o["Nombre"], 200), Clave = Acotar(o["Clave"], 300),
+                Vista = Acotar(o["Vista"], 4), Arranque = Acotar(o["Arranque"], 300), Donde = Acotar(o["Donde"], 20),
+                Accion = Enum.TryParse<AccionLimpieza>(Acotar(o["Accion"], 30), out var a) && a != AccionLimpieza.Ver ? a : AccionLimpieza.Normalizar,
             });
         }
         return pedidos;
@@ -317,7 +317,7 @@ static class Atendedor
     }
 
     // Un texto del pedido, cortado a un largo máximo
-    internal static string df(JsonNode? n, int largo) { var s = n?.ToString() ?? ""; return s.Length > largo ? s[..largo] : s; }
+    internal static string Acotar(JsonNode? n, int largo) { var s = n?.ToString() ?? ""; return s.Length > largo ? s[..largo] : s; }
 
     // Para probar desde la consola: manda un pedido al pipe del servicio (o al de prueba, con --prueba) y
     // muestra las respuestas

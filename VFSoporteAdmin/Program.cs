@@ -34,12 +34,12 @@ static class Program
                     return Atendedor.Pedir(args.Skip(1).ToArray());
                 case "--probar-cliente":
                     {
-                        bool anda2 = ServicioAdmin.Responde(out int g2);
-                        Console.WriteLine($"Instalado={ServicioAdmin.Instalado} Responde={anda2} Guardados={g2}");
-                        var r2 = ServicioAdmin.Limpiar(new[] { new PedidoAdmin { Nombre = "NoExiste", Clave = "NoExisteXYZ123", Vista = "64", Accion = AccionLimpieza.Desinstalar } },
+                        bool responde = ServicioAdmin.Responde(out int guardados);
+                        Console.WriteLine($"Instalado={ServicioAdmin.Instalado} Responde={responde} Guardados={guardados}");
+                        var resultado = ServicioAdmin.Limpiar(new[] { new PedidoAdmin { Nombre = "NoExiste", Clave = "NoExisteXYZ123", Vista = "64", Accion = AccionLimpieza.Desinstalar } },
                             (i, paso) => Console.WriteLine($"  avance {i}: {paso}"));
-                        Console.WriteLine(r2 == null ? "Limpiar: sin respuesta"
-                            : "Limpiar: hechos=" + string.Join(" · ", r2.Hechos) + " fallas=" + string.Join(" · ", r2.Fallas));
+                        Console.WriteLine(resultado == null ? "Limpiar: sin respuesta"
+                            : "Limpiar: hechos=" + string.Join(" · ", resultado.Hechos) + " fallas=" + string.Join(" · ", resultado.Fallas));
                         return 0;
                     }
                 case "--probar-limpiar":

@@ -11,7 +11,7 @@ internal static class LayoutHelper
     {
         // Docking is cleared because Ajustar sets the control's width itself.
         control.Dock = DockStyle.None;
-        var anverso = new global::Tema.Desplazador(control)
+        var desplazador = new global::Tema.Desplazador(control)
         {
             Dock = DockStyle.Fill,
             Suave = suave
@@ -20,25 +20,25 @@ internal static class LayoutHelper
         // Setting the width below raises SizeChanged, which calls Ajustar again; this flag stops
         // that re-entry.
         bool acomodando = false;
-        anverso.Resize += (remitente, evento) => Ajustar();
-        anverso.HandleCreated += (remitente, evento) => Ajustar();
+        desplazador.Resize += (remitente, evento) => Ajustar();
+        desplazador.HandleCreated += (remitente, evento) => Ajustar();
         control.SizeChanged += (remitente, evento) => Ajustar();
-        return anverso;
+        return desplazador;
 
         void Ajustar()
         {
             // Nothing is sized until the scroller has a width.
-            if (acomodando || anverso.ClientSize.Width <= 0)
+            if (acomodando || desplazador.ClientSize.Width <= 0)
                 return;
             acomodando = true;
             try
             {
                 // 14 logical px is kept for the vertical bar only when the control is taller than
                 // the viewport; at 192 DPI that is 28 px.
-                int barra = control.Height > anverso.ClientSize.Height
-                    ? anverso.LogicalToDeviceUnits(14)
+                int barra = control.Height > desplazador.ClientSize.Height
+                    ? desplazador.LogicalToDeviceUnits(14)
                     : 0;
-                int ancho = Math.Max(0, anverso.ClientSize.Width - barra);
+                int ancho = Math.Max(0, desplazador.ClientSize.Width - barra);
                 if (control.Width != ancho)
                     control.Width = ancho;
 
@@ -46,12 +46,12 @@ internal static class LayoutHelper
 
                 // acomodar may change the height, so the need for the bar can flip, and the width
                 // is then recomputed once more.
-                int con = control.Height > anverso.ClientSize.Height
-                    ? anverso.LogicalToDeviceUnits(14)
+                int con = control.Height > desplazador.ClientSize.Height
+                    ? desplazador.LogicalToDeviceUnits(14)
                     : 0;
                 if (con != barra)
                 {
-                    control.Width = Math.Max(0, anverso.ClientSize.Width - con);
+                    control.Width = Math.Max(0, desplazador.ClientSize.Width - con);
                     acomodar?.Invoke();
                 }
             }
@@ -66,14 +66,14 @@ internal static class LayoutHelper
     /// alto, el control toma su alto.</param>
     public static global::Tema.Desplazador AttachHeight(Control control, int alto)
     {
-        global::Tema.Desplazador? anverso = null;
-        anverso = AttachFill(control, acomodar: () =>
+        global::Tema.Desplazador? desplazador = null;
+        desplazador = AttachFill(control, acomodar: () =>
         {
-            int menguante = Math.Max(anverso!.ClientSize.Height,
-                anverso.LogicalToDeviceUnits(alto));
-            if (control.Height != menguante)
-                control.Height = menguante;
+            int altura = Math.Max(desplazador!.ClientSize.Height,
+                desplazador.LogicalToDeviceUnits(alto));
+            if (control.Height != altura)
+                control.Height = altura;
         }, suave: false);
-        return anverso;
+        return desplazador;
     }
 }

@@ -193,4 +193,3 @@ namespace Animation
         }
     }
 }
-#pragma warning restore CA1416

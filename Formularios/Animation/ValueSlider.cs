@@ -48,10 +48,10 @@ internal sealed class ValueSlider : Control
         {
             // Every write is clamped, and Cambio fires only when the clamped value differs, so
             // repeated writes at a limit raise nothing.
-            int aa = Math.Clamp(value, Minimo, Maximo);
-            if (aa != valor)
+            int limitado = Math.Clamp(value, Minimo, Maximo);
+            if (limitado != valor)
             {
-                valor = aa;
+                valor = limitado;
                 Invalidate();
                 Cambio?.Invoke(this, EventArgs.Empty);
             }
@@ -77,8 +77,8 @@ internal sealed class ValueSlider : Control
         {
             // 30 logical px is left at each end for the icons, and the rail is 6 px tall and
             // centred. At 144 DPI the scale is 1.5, giving 45 px margins and a 9 px rail.
-            float aa = (float)DeviceDpi / 96f, ab = 30f * aa;
-            return new RectangleF(ab, Height / 2f - 3f * aa, Width - 2f * ab, 6f * aa);
+            float escala = DeviceDpi / 96f, margen = 30f * escala;
+            return new RectangleF(margen, Height / 2f - 3f * escala, Width - 2f * margen, 6f * escala);
         }
     }
 
@@ -103,163 +103,161 @@ internal sealed class ValueSlider : Control
     public static Color VerdeTitulo => Oscuro ? Color.FromArgb(127, 191, 152) : Color.FromArgb(29, 158, 98);
     public static Color Apagado => Oscuro ? Color.FromArgb(34, 38, 46) : Color.FromArgb(226, 228, 232);
 
-    protected override void OnPaint(PaintEventArgs aa)
+    protected override void OnPaint(PaintEventArgs args)
     {
-        Graphics graphics = aa.Graphics;
+        Graphics graphics = args.Graphics;
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         RectangleF riel = Riel;
-        float fraccion = Fraccion, escala = (float)DeviceDpi / 96f;
-        float e = riel.Height / 2;
+        float fraccion = Fraccion, escala = DeviceDpi / 96f;
+        float radio = riel.Height / 2;
 
-        using (var pista = GraphicsPaths.RoundedRect(riel, e))
+        using (var pista = GraphicsPaths.RoundedRect(riel, radio))
         using (var fondo = new SolidBrush(Apagado))
             graphics.FillPath(fondo, pista);
 
         // Minimo is always at the left end of the rail; SolALaIzquierda only moves the icons and
         // which side of the thumb is amber.
         float cx = riel.Left + riel.Width * fraccion;
-        Color hongo = Ambar;
         RectangleF tramo = SolALaIzquierda
             ? RectangleF.FromLTRB(riel.Left, riel.Top, cx, riel.Bottom)
             : RectangleF.FromLTRB(cx, riel.Top, riel.Right, riel.Bottom);
         // Skips a segment too narrow for a rounded path, as when the thumb sits at the sun end.
         if (tramo.Width > 1f)
-            using (var pintura = GraphicsPaths.RoundedRect(tramo, e))
-            using (var brocha = new SolidBrush(hongo))
+            using (var pintura = GraphicsPaths.RoundedRect(tramo, radio))
+            using (var brocha = new SolidBrush(Ambar))
                 graphics.FillPath(brocha, pintura);
 
-        float ux = Height / 2f;
-        using (var lunaCromada = new SolidBrush(Ambar))
+        float cy = Height / 2f;
+        using (var sol = new SolidBrush(Ambar))
         {
             // The sun end gets a plain amber disc 13 logical px from its edge, and the crescent
             // goes on the other end.
-            float xLuna = SolALaIzquierda ? 13f * escala : Width - 13f * escala;
-            graphics.FillEllipse(lunaCromada, xLuna - 6f * escala, ux - 6f * escala, 12f * escala,
+            float xSol = SolALaIzquierda ? 13f * escala : Width - 13f * escala;
+            graphics.FillEllipse(sol, xSol - 6f * escala, cy - 6f * escala, 12f * escala,
                 12f * escala);
         }
 
-        DrawCrescent(graphics, SolALaIzquierda ? Width - 13f * escala : 13f * escala, ux, 7f * escala);
+        DrawCrescent(graphics, SolALaIzquierda ? Width - 13f * escala : 13f * escala, cy, 7f * escala);
 
         float r = 8.5f * escala;
         // The thumb turns grey while disabled; OnEnabledChanged repaints so this shows.
-        using (var interior = new SolidBrush(Enabled ? hongo : Color.FromArgb(70, 74, 82)))
-            graphics.FillEllipse(interior, cx - r, ux - r, 2f * r, 2f * r);
+        using (var interior = new SolidBrush(Enabled ? Ambar : Color.FromArgb(70, 74, 82)))
+            graphics.FillEllipse(interior, cx - r, cy - r, 2f * r, 2f * r);
 
         if (Focused)
             using (var aureola = new Pen(Color.FromArgb(120, 255, 255, 255), 1.2f * escala))
-                graphics.DrawEllipse(aureola, cx - r, ux - r, 2f * r, 2f * r);
+                graphics.DrawEllipse(aureola, cx - r, cy - r, 2f * r, 2f * r);
     }
 
     /// <summary>Un sol en ambar: disco central y ocho rayos.</summary>
-    private static void DrawSun(Graphics aa, float ab, float ac, float ad, float ae)
+    private static void DrawSun(Graphics g, float cx, float cy, float radio, float escala)
     {
-        Color crema = Ambar;
-        using (var brocha = new SolidBrush(crema))
+        using (var brocha = new SolidBrush(Ambar))
         {
-            aa.FillEllipse(brocha, ab - ad * 0.6f, ac - ad * 0.6f, ad * 1.2f, ad * 1.2f);
-            using (var rayo = new Pen(crema, 1.6f * ae) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+            g.FillEllipse(brocha, cx - radio * 0.6f, cy - radio * 0.6f, radio * 1.2f, radio * 1.2f);
+            using (var rayo = new Pen(Ambar, 1.6f * escala) { StartCap = LineCap.Round, EndCap = LineCap.Round })
             for (int i = 0; i < 8; i++)
             {
-                double uu = i * Math.PI / 4;
-                aa.DrawLine(rayo,
-                    ab + (float)Math.Cos(uu) * ad * 0.95f, ac + (float)Math.Sin(uu) * ad * 0.95f,
-                    ab + (float)Math.Cos(uu) * ad * 1.4f, ac + (float)Math.Sin(uu) * ad * 1.4f);
+                double angulo = i * Math.PI / 4;
+                g.DrawLine(rayo,
+                    cx + (float)Math.Cos(angulo) * radio * 0.95f, cy + (float)Math.Sin(angulo) * radio * 0.95f,
+                    cx + (float)Math.Cos(angulo) * radio * 1.4f, cy + (float)Math.Sin(angulo) * radio * 1.4f);
             }
         }
     }
 
     /// <summary>Una luna menguante en lavanda: un circulo al que se le quita otro desplazado.</summary>
-    internal static void DrawCrescent(Graphics aa, float ab, float ac, float ad)
+    internal static void DrawCrescent(Graphics g, float cx, float cy, float radio)
     {
         using (var luna = new GraphicsPath())
         {
-            luna.AddEllipse(ab - ad, ac - ad, 2f * ad, 2f * ad);
+            luna.AddEllipse(cx - radio, cy - radio, 2f * radio, 2f * radio);
             using (var sombra = new GraphicsPath())
             {
                 // The shadow circle, shifted right and slightly up, is cut from the full one,
                 // leaving a crescent lit on the left.
-                sombra.AddEllipse(ab - ad * 0.35f, ac - ad * 1.15f, 2f * ad, 2f * ad);
+                sombra.AddEllipse(cx - radio * 0.35f, cy - radio * 1.15f, 2f * radio, 2f * radio);
                 using (var menguante = new Region(luna))
                 {
                     menguante.Exclude(sombra);
                     using (var brocha = new SolidBrush(Lavanda))
-                        aa.FillRegion(brocha, menguante);
+                        g.FillRegion(brocha, menguante);
                 }
             }
         }
     }
 
-    private void SetFromPosition(int aa)
+    private void SetFromPosition(int x)
     {
         RectangleF riel = Riel;
-        float fraccion = Math.Clamp((aa - riel.Left) / riel.Width, 0f, 1f);
+        float fraccion = Math.Clamp((x - riel.Left) / riel.Width, 0f, 1f);
         // Snaps to steps of 15 counted from Minimo, and Math.Round rounds halves to even. With
         // Minimo 0 and Maximo 100, a point at fraction 1 gives 100/15 = 6.67, rounded to 7, so
         // 105, which Valor clamps to 100.
         Valor = Minimo + (int)Math.Round(fraccion * (Maximo - Minimo) / 15d) * 15;
     }
 
-    protected override void OnMouseDown(MouseEventArgs aa)
+    protected override void OnMouseDown(MouseEventArgs args)
     {
-        base.OnMouseDown(aa);
-        if (aa.Button == MouseButtons.Left && Enabled)
+        base.OnMouseDown(args);
+        if (args.Button == MouseButtons.Left && Enabled)
         {
             Focus();
             arrastrando = true;
-            SetFromPosition(aa.X);
+            SetFromPosition(args.X);
         }
     }
 
-    protected override void OnMouseMove(MouseEventArgs aa)
+    protected override void OnMouseMove(MouseEventArgs args)
     {
-        base.OnMouseMove(aa);
-        if (arrastrando) SetFromPosition(aa.X);
+        base.OnMouseMove(args);
+        if (arrastrando) SetFromPosition(args.X);
     }
 
-    protected override void OnMouseUp(MouseEventArgs aa)
+    protected override void OnMouseUp(MouseEventArgs args)
     {
-        base.OnMouseUp(aa);
+        base.OnMouseUp(args);
         arrastrando = false;
     }
 
     /// <summary>
     /// Without this, Left and Right move focus to another control and never reach OnKeyDown.
     /// </summary>
-    protected override bool IsInputKey(Keys aa) =>
-        aa is Keys.Left or Keys.Right || base.IsInputKey(aa);
+    protected override bool IsInputKey(Keys tecla) =>
+        tecla is Keys.Left or Keys.Right || base.IsInputKey(tecla);
 
-    protected override void OnKeyDown(KeyEventArgs aa)
+    protected override void OnKeyDown(KeyEventArgs args)
     {
-        base.OnKeyDown(aa);
-        if (aa.KeyCode == Keys.Left)
+        base.OnKeyDown(args);
+        if (args.KeyCode == Keys.Left)
         {
             // Arrow steps go from the current value, so they land on the 15 grid only if the value
             // already did; the setter clamps at the ends.
             Valor -= 15;
-            aa.Handled = true;
+            args.Handled = true;
         }
-        else if (aa.KeyCode == Keys.Right)
+        else if (args.KeyCode == Keys.Right)
         {
             Valor += 15;
-            aa.Handled = true;
+            args.Handled = true;
         }
     }
 
-    protected override void OnGotFocus(EventArgs aa)
+    protected override void OnGotFocus(EventArgs args)
     {
-        base.OnGotFocus(aa);
+        base.OnGotFocus(args);
         Invalidate();
     }
 
-    protected override void OnLostFocus(EventArgs aa)
+    protected override void OnLostFocus(EventArgs args)
     {
-        base.OnLostFocus(aa);
+        base.OnLostFocus(args);
         Invalidate();
     }
 
-    protected override void OnEnabledChanged(EventArgs aa)
+    protected override void OnEnabledChanged(EventArgs args)
     {
-        base.OnEnabledChanged(aa);
+        base.OnEnabledChanged(args);
         Invalidate();
     }
 }

@@ -241,7 +241,7 @@ public static class Actualizador
             // Progress is based on compressed sizes, and Math.Max(1, …) keeps the division away
             // from zero. For example, 3 MB done of 12 MB reports 0.05 + 0.9 × 0.25 = 0.275.
             long totalBytes = Math.Max(1,
-                pendientes.Sum(pnd => (long)pnd.ent.CompressedLength));
+                pendientes.Sum(pnd => pnd.ent.CompressedLength));
             long hechos = 0;
             foreach (var (ruta, sha, ent) in pendientes)
             {
@@ -255,7 +255,7 @@ public static class Actualizador
                 // se revisa el archivo ya extraído antes de usarlo.
                 if (!string.Equals(HuellaDeArchivo(dest), sha, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("Un archivo bajado no es el correcto: " + ruta);
-                hechos += (long)ent.CompressedLength;
+                hechos += ent.CompressedLength;
                 double mb = totalBytes / (1024.0 * 1024.0);
                 progreso.Report(
                     ($"Bajando Solo Lo Que Cambió…  {hechos / (1024.0 * 1024):N1} MB De {mb:N1} MB",

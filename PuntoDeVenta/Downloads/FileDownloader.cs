@@ -45,8 +45,8 @@ namespace Downloads
         gate = gate, parts = parts, resume = resume, length = length,
         path = path, client = client, partWorker = partWorker
       };
-      using var ruta = new FileStream(contexto.path, FileMode.Open, FileAccess.Read, FileShare.Read);
-      if (ruta.Length != contexto.length) throw new IOException("Tamaño inesperado al concatenar.");
+      using var archivo = new FileStream(contexto.path, FileMode.Open, FileAccess.Read, FileShare.Read);
+      if (archivo.Length != contexto.length) throw new IOException("Tamaño inesperado al concatenar.");
       contexto.tracker = new ProgressTracker(contexto.parts.Length, progress);
       await Parallel.ForEachAsync(Enumerable.Range(0, contexto.parts.Length),
         new ParallelOptions { MaxDegreeOfParallelism = 3, CancellationToken = token },
@@ -73,7 +73,7 @@ namespace Downloads
       /// Starting at -2^62 lets the first report pass the throttle, and subtracting it from
       /// TickCount64 cannot overflow.
       /// </summary>
-      private long ultimo = -4_611_686_018_427_387_904;
+      private long ultimo = long.MinValue / 2;
 
       internal void Report(int parte, long acumulado)
       {
