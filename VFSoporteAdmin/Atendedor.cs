@@ -83,7 +83,7 @@ static class Atendedor
         }
         Directory.CreateDirectory(Datos);
         LimpiezaCompu.CarpetaPrograma = Programa + "\\";
-        Anotar($"Arranca (versión 2{(prueba ? ", PRUEBA como " + Environment.UserName : "")}) · programa: {Programa} · permiso del soporte: {(Permiso() ? "sí" : "no")}");
+        Anotar($"Arranca (versión {ServicioAdmin.Version}{(prueba ? ", PRUEBA como " + Environment.UserName : "")}) · programa: {Programa} · permiso del soporte: {(Permiso() ? "sí" : "no")}");
 
         if (!prueba)
             // De vez en cuando mira si Venta Fácil sigue instalado: si lo sacaron, se desinstala a sí mismo
@@ -151,7 +151,7 @@ static class Atendedor
         void Enviar(JsonObject o) { try { escritor.WriteLine(o.ToJsonString()); } catch { } }
         void AvisarPaso(int i, string paso) => Enviar(new() { ["i"] = i, ["paso"] = paso });
 
-        var respuesta = new JsonObject { ["fin"] = true, ["version"] = 2 };
+        var respuesta = new JsonObject { ["fin"] = true, ["version"] = ServicioAdmin.Version };
         try
         {
             var texto = await LeerLinea(pipe, parar);

@@ -36,7 +36,7 @@ internal static class LayoutHelper
                 // 14 logical px is kept for the vertical bar only when the control is taller than
                 // the viewport; at 192 DPI that is 28 px.
                 int barra = control.Height > desplazador.ClientSize.Height
-                    ? desplazador.LogicalToDeviceUnits(14)
+                    ? desplazador.LogicalToDeviceUnits(global::Tema.Desplazador.Barra)
                     : 0;
                 int ancho = Math.Max(0, desplazador.ClientSize.Width - barra);
                 if (control.Width != ancho)
@@ -47,7 +47,7 @@ internal static class LayoutHelper
                 // acomodar may change the height, so the need for the bar can flip, and the width
                 // is then recomputed once more.
                 int con = control.Height > desplazador.ClientSize.Height
-                    ? desplazador.LogicalToDeviceUnits(14)
+                    ? desplazador.LogicalToDeviceUnits(global::Tema.Desplazador.Barra)
                     : 0;
                 if (con != barra)
                 {
