@@ -291,10 +291,8 @@ internal static class R2Archivo
         {
             Content = new ByteArrayContent(Encoding.UTF8.GetBytes("{}")),
         };
-        using HttpResponseMessage? resp = await http.SendAsync(req, espera.Token);
-        // SendAsync does not return null here, so the null-forgiving operator only silences the
-        // nullable annotation.
-        if (!resp!.IsSuccessStatusCode)
+        using HttpResponseMessage resp = await http.SendAsync(req, espera.Token);
+        if (!resp.IsSuccessStatusCode)
         {
             throw new HttpRequestException($"No se pudo subir el respaldo (R2 {(int)resp.StatusCode})", null, resp.StatusCode);
         }
